@@ -108,6 +108,7 @@ namespace CompassLibrary
 
         public CompassControl()
         {
+            DefaultStyleKey = typeof(CompassControl);
         }
 
         public override void OnApplyTemplate()
