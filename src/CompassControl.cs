@@ -267,9 +267,9 @@ namespace CompassLibrary
                 {
                     var words = new string[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
                     // Eight 45° sectors, offset so that each name covers the angles around its
-                    // point. For example, 100 gives index 2 (E), and 340 wraps to 3.5 and gives
+                    // point. For example, 100 gives index 2 (E), and 340 wraps to 2.5 and gives
                     // index 0 (N).
-                    var index = ((int)((heading + 23.5) % 360) / 45);
+                    var index = ((int)((heading + 22.5) % 360) / 45);
                     directionTextRun.Text = words[index];
                 }
             }

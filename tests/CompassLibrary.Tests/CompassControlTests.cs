@@ -53,6 +53,19 @@ namespace CompassLibrary.Tests
             Assert.Equal(Visibility.Collapsed, Part<UIElement>("NeedleElement").Visibility);
         }
 
+        [Theory]
+        [InlineData(338, "22", "N")]
+        [InlineData(293, "67", "NE")]
+        public void DirectionTextNamesTheNearestPoint(double headingAngle, string degreeText, string directionText)
+        {
+            control.ApplyTemplate();
+            control.RotateType = CompassRotateType.RotateFace;
+            control.HeadingAngle = headingAngle;
+
+            Assert.Equal(degreeText, Text("DegreeText"));
+            Assert.Equal(directionText, Text("DirectionText"));
+        }
+
         [Fact]
         public void CrossingTheSeamTurnsTheShortWay()
         {
