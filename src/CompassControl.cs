@@ -121,8 +121,8 @@ namespace CompassLibrary
             degreeTextBlock = GetTemplateChild(DegreeTextBlockName) as TextBlock;
             degreeTextRun = GetTemplateChild(DegreeTextRunName) as System.Windows.Documents.Run;
             directionTextRun = GetTemplateChild(DirectionTextRunName) as System.Windows.Documents.Run;
-            // AnimationDuration is read only when the storyboards are built, so later changes do
-            // not reach them.
+            // The storyboards take AnimationDuration here; OnAnimationDurationPropertyChanged passes
+            // on later changes.
             pinStoryboard = GetNewStoryboard(pinCompositeTransform);
             faceStoryboard = GetNewStoryboard(faceCompositeTransform);
             // New storyboards have no previous target, so the seam offset restarts at zero.
@@ -234,6 +234,11 @@ namespace CompassLibrary
 
         protected virtual void OnAnimationDurationPropertyChanged(double newValue)
         {
+            var boards = new[] { pinStoryboard, faceStoryboard }.Where(board => board != null);
+            foreach (var anim in boards.SelectMany(board => board.Children.OfType<DoubleAnimation>()))
+            {
+                anim.Duration = TimeSpan.FromMilliseconds(newValue);
+            }
         }
 
         private void UpdateHeading()
