@@ -38,12 +38,11 @@ namespace Microsoft.Devices.Sensors
     /// What Compass and Motion share: a started sensor gets the emulator's readings and calibration
     /// requests until it is stopped.
     /// </summary>
-    public abstract class SensorBase<T>
+    public abstract class SensorBase
     {
         public TimeSpan TimeBetweenUpdates { get; set; }
-        public bool IsDataValid { get; private set; }
+        public bool IsDataValid { get; protected set; }
 
-        public event EventHandler<SensorReadingEventArgs<T>> CurrentValueChanged;
         public event EventHandler<CalibrationEventArgs> Calibrate;
 
         public void Start()
@@ -59,19 +58,24 @@ namespace Microsoft.Devices.Sensors
             SensorEmulator.Remove(this);
         }
 
+        internal void RequestCalibration()
+        {
+            var handler = Calibrate;
+            if (handler != null)
+                handler(this, new CalibrationEventArgs());
+        }
+    }
+
+    public abstract class SensorBase<T> : SensorBase
+    {
+        public event EventHandler<SensorReadingEventArgs<T>> CurrentValueChanged;
+
         internal void Deliver(T reading)
         {
             IsDataValid = true;
             var handler = CurrentValueChanged;
             if (handler != null)
                 handler(this, new SensorReadingEventArgs<T>() { SensorReading = reading });
-        }
-
-        internal void RequestCalibration()
-        {
-            var handler = Calibrate;
-            if (handler != null)
-                handler(this, new CalibrationEventArgs());
         }
     }
 
@@ -105,7 +109,7 @@ namespace Microsoft.Devices.Sensors
     /// </summary>
     public static class SensorEmulator
     {
-        private static readonly List<object> started = new List<object>();
+        private static readonly List<SensorBase> started = new List<SensorBase>();
 
         public static bool HasCompass { get; set; } = true;
         public static bool HasMotion { get; set; }
@@ -134,28 +138,23 @@ namespace Microsoft.Devices.Sensors
         {
             foreach (var sensor in Started())
             {
-                var compass = sensor as Compass;
-                if (compass != null)
-                    compass.RequestCalibration();
-                var motion = sensor as Motion;
-                if (motion != null)
-                    motion.RequestCalibration();
+                sensor.RequestCalibration();
             }
         }
 
-        internal static void Add(object sensor)
+        internal static void Add(SensorBase sensor)
         {
             lock (started)
                 started.Add(sensor);
         }
 
-        internal static void Remove(object sensor)
+        internal static void Remove(SensorBase sensor)
         {
             lock (started)
                 started.Remove(sensor);
         }
 
-        private static object[] Started()
+        private static SensorBase[] Started()
         {
             lock (started)
                 return started.ToArray();
