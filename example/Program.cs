@@ -34,8 +34,8 @@ namespace CompassExample
                 var trueHeading = double.Parse(arg, CultureInfo.InvariantCulture);
                 // The compass sends a reading every 20 ms until the smoothed heading is within a
                 // degree of 360 - trueHeading.
-                while (Volatile.Read(ref last).CompassStatus != CompassStatus.CollectingData
-                    || Math.Abs(Math.IEEERemainder(Volatile.Read(ref last).Heading + trueHeading, 360)) >= 1)
+                for (var update = Volatile.Read(ref last); update.CompassStatus != CompassStatus.CollectingData
+                    || Math.Abs(Math.IEEERemainder(update.Heading + trueHeading, 360)) >= 1; update = Volatile.Read(ref last))
                 {
                     SensorEmulator.Send(new CompassReading() { TrueHeading = trueHeading, MagneticHeading = trueHeading, HeadingAccuracy = 5 });
                     Thread.Sleep(20);

@@ -62,7 +62,7 @@ namespace System.Windows.Controls
 
         protected DependencyObject GetTemplateChild(string childName)
         {
-            return TemplateRoot == null ? null : TemplateRoot.FindName(childName) as DependencyObject;
+            return TemplateRoot.FindName(childName) as DependencyObject;
         }
 
         /// <summary>

@@ -2,6 +2,7 @@
 // calls. Readings and calibration requests come from SensorEmulator, not from hardware.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.Devices.Sensors
 {
@@ -126,11 +127,9 @@ namespace Microsoft.Devices.Sensors
         /// </summary>
         public static void Send<T>(T reading)
         {
-            foreach (var sensor in Started())
+            foreach (var sensor in Started().OfType<SensorBase<T>>())
             {
-                var target = sensor as SensorBase<T>;
-                if (target != null)
-                    target.Deliver(reading);
+                sensor.Deliver(reading);
             }
         }
 
