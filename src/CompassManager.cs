@@ -176,10 +176,11 @@ namespace CompassLibrary
 
         private void compass_CurrentValueChanged(object sender, SensorReadingEventArgs<CompassReading> e)
         {
-            if (compass == null)
+            var currentCompass = compass;
+            if (currentCompass == null)
                 return;
 
-            isDataValid = compass.IsDataValid;
+            isDataValid = currentCompass.IsDataValid;
 
             nextHeadingAccuracy = Math.Abs(e.SensorReading.HeadingAccuracy);
 
