@@ -12,7 +12,7 @@ namespace CompassLibrary
     /// </summary>
     public class CompassManager
     {
-        private Microsoft.Devices.Sensors.Compass compass;
+        private Compass compass;
         private Motion motion;
         private DispatcherTimer timer;
 
@@ -78,7 +78,7 @@ namespace CompassLibrary
         {
             get
             {
-                return Gyroscope.IsSupported && Motion.IsSupported && Microsoft.Devices.Sensors.Compass.IsSupported;
+                return Gyroscope.IsSupported && Motion.IsSupported && Compass.IsSupported;
             }
         }
 
@@ -86,7 +86,7 @@ namespace CompassLibrary
         {
             get
             {
-                return Microsoft.Devices.Sensors.Compass.IsSupported;
+                return Compass.IsSupported;
             }
         }
 
@@ -99,7 +99,7 @@ namespace CompassLibrary
             if (compass != null)
                 return;
 
-            compass = new Microsoft.Devices.Sensors.Compass();
+            compass = new Compass();
             if (MotionSupported)
             {
                 this.motion = new Motion();
