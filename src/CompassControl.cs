@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -15,9 +16,9 @@ namespace CompassLibrary
     }
 
     [TemplatePart(Name = PinCompositeTransformName, Type = typeof(CompositeTransform))]
-    [TemplatePart(Name = DegreeTextRunName, Type = typeof(System.Windows.Documents.Run))]
+    [TemplatePart(Name = DegreeTextRunName, Type = typeof(Run))]
     [TemplatePart(Name = NeedleElementName, Type = typeof(UIElement))]
-    [TemplatePart(Name = DirectionTextRunName, Type = typeof(System.Windows.Documents.Run))]
+    [TemplatePart(Name = DirectionTextRunName, Type = typeof(Run))]
     [TemplatePart(Name = FaceCompositeTransformName, Type = typeof(CompositeTransform))]
     public class CompassControl : Control
     {
@@ -35,8 +36,8 @@ namespace CompassLibrary
         private CompositeTransform pinCompositeTransform;
         private CompositeTransform faceCompositeTransform;
         private TextBlock degreeTextBlock;
-        private System.Windows.Documents.Run degreeTextRun;
-        private System.Windows.Documents.Run directionTextRun;
+        private Run degreeTextRun;
+        private Run directionTextRun;
         private UIElement needleElement;
         private Storyboard pinStoryboard;
         private Storyboard faceStoryboard;
@@ -119,8 +120,8 @@ namespace CompassLibrary
             faceCompositeTransform = GetTemplateChild(FaceCompositeTransformName) as CompositeTransform;
             needleElement = GetTemplateChild(NeedleElementName) as UIElement;
             degreeTextBlock = GetTemplateChild(DegreeTextBlockName) as TextBlock;
-            degreeTextRun = GetTemplateChild(DegreeTextRunName) as System.Windows.Documents.Run;
-            directionTextRun = GetTemplateChild(DirectionTextRunName) as System.Windows.Documents.Run;
+            degreeTextRun = GetTemplateChild(DegreeTextRunName) as Run;
+            directionTextRun = GetTemplateChild(DirectionTextRunName) as Run;
             // The storyboards take AnimationDuration here; OnAnimationDurationPropertyChanged passes
             // on later changes.
             pinStoryboard = GetNewStoryboard(pinCompositeTransform);
