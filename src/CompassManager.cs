@@ -190,8 +190,8 @@ namespace CompassLibrary
                 // counterclockwise angle that the yaw path uses. For example, 90° becomes 270°, or
                 // 4.71 rad.
                 var rawHeading = CompassNorthReading == CompassNorthReading.TrueNorth ? e.SensorReading.TrueHeading : e.SensorReading.MagneticHeading;
-                var avgHeadDeg = 360.0 - rawHeading;
-                var h = MathHelper.ToRadians((float)avgHeadDeg);
+                var counterclockwiseDeg = 360.0 - rawHeading;
+                var h = MathHelper.ToRadians((float)counterclockwiseDeg);
                 this.UpdateNextHeading(h);
             }
         }
